@@ -162,9 +162,9 @@ public sealed class IpcHandler
 		if (protectionEnforced)
 		{
 			// A null code is sent as an empty string, and the API decides whether it is valid. Any
-			// result other than Valid stops here, before the stop callback runs.
+			// result other than Ok stops here, before the stop callback runs.
 			var check = await _api.VerifyStopCodeAsync(code ?? string.Empty, ct).ConfigureAwait(false);
-			if (check != StopCheck.Valid)
+			if (check != StopCheck.Ok)
 			{
 				return new IpcResponse
 				{

@@ -71,6 +71,9 @@ public sealed record Policy
     /// <summary>Whether tamper protection is active. Defaults to true if the field is absent.</summary>
     [JsonPropertyName("tamperProtectionEnabled")] public bool TamperProtectionEnabled { get; init; } = true;
 
+    /// <summary>True while the server still has an endpoint for this device; absent means false.</summary>
+    [JsonPropertyName("deviceLive")] public bool DeviceLive { get; init; }
+
     /// <summary>
     /// A missing field leaves DateTimeOffset.MinValue, so comparing against it treats an undated
     /// policy as oldest.

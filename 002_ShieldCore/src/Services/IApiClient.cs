@@ -39,7 +39,7 @@ public sealed partial class ApiClient : IApiClient
     };
 
     private readonly HttpClient _http;
-    private readonly ITokenStore _tokens;
+    private readonly ITokenStore? _tokens;
     private readonly ILogger<ApiClient> _log;
 
     public ApiClient(HttpClient http, ITokenStore tokens, IOptions<ShieldApiOptions> options, ILogger<ApiClient> log)
@@ -220,7 +220,7 @@ public sealed partial class ApiClient : IApiClient
         }
         if (!anonymous)
         {
-            var token = _tokens.AccessToken;
+            var token = ExplicitToken.Value ?? _tokens?.AccessToken;
             // With no stored token the request is sent without an Authorization header, and the
             // server's 401 is what callers see.
             if (!string.IsNullOrEmpty(token))

@@ -60,6 +60,9 @@ public sealed class TokenStore : ITokenStore
         Write(env with { DohHostname = dohHostname });
     }
 
+    /// <summary>The stored identity, or null when this machine holds none.</summary>
+    public DeviceEnvelope? Load() => Current;
+
     public void Clear()
     {
         // The cache is dropped first so readers stop seeing the old identity even if the delete
@@ -154,7 +157,7 @@ public sealed class TokenStore : ITokenStore
         }
     }
 
-    private sealed record DeviceEnvelope(
+    public sealed record DeviceEnvelope(
         string DeviceToken,
         Guid DeviceId,
         string DohHostname,
