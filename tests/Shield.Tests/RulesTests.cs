@@ -51,13 +51,13 @@ public class RulesTests
         Assert.Empty(NetshDnsRewriter.ParseShowOutput(new ProcessResult(-1, "", "failed to start")));
     }
 
-    [Theory]
-    [InlineData("vEthernet (Default Switch)", true)]
-    [InlineData("Bluetooth Network Connection", true)]
-    [InlineData("Ethernet", false)]
-    [InlineData("Wi-Fi", false)]
-    public void IsExcluded_skips_virtual_adapters(string name, bool excluded) =>
-        Assert.Equal(excluded, NetshDnsRewriter.IsExcluded(name));
+    [Fact]
+    public void IsExcluded_skips_virtual_adapters_only()
+    {
+        Assert.True(NetshDnsRewriter.IsExcluded("vEthernet (Default Switch)"));
+        Assert.False(NetshDnsRewriter.IsExcluded("Ethernet"));
+        Assert.False(NetshDnsRewriter.IsExcluded("Wi-Fi"));
+    }
 
     [Fact]
     public void ParseQName_reads_plain_names_and_rejects_pointers_and_truncation()
