@@ -35,8 +35,11 @@ public class BackendTests : DataFolderTest, IAsyncLifetime
         var (handler, tokens, _) = Service(_ => Task.CompletedTask);
 
         Assert.Equal("That pairing code is not valid or was already used.", (await Send(handler, "pair", "999999")).Message);
+        File.WriteAllText(DataFile("stop.marker"), "");
         var paired = await Send(handler, "pair", "111111");
         Assert.Equal((true, "Sam"), (paired.Ok, paired.ChildName));
+        // Pairing again cancels a pending stop.
+        Assert.False(File.Exists(DataFile("stop.marker")));
         Assert.Equal(_server.DohHostname, new TokenStore(NullLogger<TokenStore>.Instance).DohHostname);
         Assert.Equal("This device is already paired.", (await Send(handler, "pair", "222222")).Message);
 

@@ -56,4 +56,26 @@ public class NetshAndStoresTests : DataFolderTest
         Assert.False(File.Exists(DataFile("device.dat")));
         Assert.Null(new DnsSnapshotStore(NullLogger<DnsSnapshotStore>.Instance).Load());
     }
+
+    [Fact]
+    public void Policy_and_recent_events_are_reloaded_by_a_new_instance()
+    {
+        var policies = new PolicyStore(NullLogger<PolicyStore>.Instance);
+        Policy? changed = null;
+        policies.PolicyChanged += (_, p) => changed = p;
+        policies.Set(new Policy { FilterLevel = "STRICT" });
+        Assert.Equal("STRICT", changed?.FilterLevel);
+        var events = new RecentEventsStore(NullLogger<RecentEventsStore>.Instance);
+        for (var i = 0; i < 60; i++) events.Record($"E{i}");
+
+        var reloaded = new PolicyStore(NullLogger<PolicyStore>.Instance);
+        Assert.Equal("STRICT", reloaded.Current?.FilterLevel);
+        Assert.NotNull(reloaded.LastUpdated);
+        var recent = new RecentEventsStore(NullLogger<RecentEventsStore>.Instance).Recent;
+        Assert.Equal(50, recent.Count);
+        Assert.Equal(("E59", "E10"), (recent[0].Type, recent[^1].Type));
+
+        reloaded.Clear();
+        Assert.Null(new PolicyStore(NullLogger<PolicyStore>.Instance).Current);
+    }
 }

@@ -72,7 +72,7 @@ public class UninstallerTests : DataFolderTest
     public async Task Check_against_the_backend_answers_from_authentication_and_liveness()
     {
         var server = await StartServer(seed => seed.Policy["deviceLive"] = false);
-        await Enroll(server);
+        var tokens = await Enroll(server);
         WriteEnrollment(server.ApiBaseUrl);
         try
         {
@@ -80,6 +80,11 @@ public class UninstallerTests : DataFolderTest
             Assert.Equal(1, (await RunUninstaller("check")).Exit);
             // A correct override code falls through to liveness, and the server has no endpoint left.
             Assert.Equal(0, (await RunUninstaller("check", "654321")).Exit);
+            // A token the server refuses can't prove a live enrollment.
+            tokens.UpdateDeviceToken("revoked");
+            var (exit, log) = await RunUninstaller("check");
+            Assert.Equal(0, exit);
+            Assert.Contains("Refused { StatusCode = 401 }", log);
         }
         finally
         {
