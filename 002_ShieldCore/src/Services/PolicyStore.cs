@@ -71,7 +71,8 @@ public sealed class PolicyStore : IPolicyStore
         {
             _current = null;
             _lastUpdated = null;
-            if (_path is not null && File.Exists(_path)) File.Delete(_path);
+            // File.Delete does nothing for a file that does not exist.
+            if (_path is not null) File.Delete(_path);
         }
     }
 }

@@ -59,7 +59,8 @@ public sealed class RecentEventsStore : IRecentEventsStore
         lock (_gate)
         {
             _events.Clear();
-            if (_path is not null && File.Exists(_path)) File.Delete(_path);
+            // File.Delete does nothing for a file that does not exist.
+            if (_path is not null) File.Delete(_path);
         }
     }
 }
