@@ -66,8 +66,11 @@ public class IpcAndForwarderTests : DataFolderTest
         Assert.Null(await Query(port, "example.test"));
         Assert.Equal("192.0.2.30", await Query(port, "api.shield.test"));
 
+        // .NET rereads SSL_CERT_FILE at most every 5 s: an earlier test may have loaded the old one just now.
         await Enroll(server);
-        Assert.Equal("192.0.2.10", await Query(port, "example.test"));
+        string? answer = null;
+        for (var i = 0; i < 3 && answer is null; i++) answer = await Query(port, "example.test");
+        Assert.Equal("192.0.2.10", answer);
 
         await forwarder.StopAsync();
         Assert.False(forwarder.IsRunning);
