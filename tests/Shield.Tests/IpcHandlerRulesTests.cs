@@ -38,7 +38,7 @@ public class IpcHandlerRulesTests : DataFolderTest
         public void Clear() { }
     }
 
-    private sealed class Api : IApiClient
+    private sealed class FakeApi : IApiClient
     {
         public int Calls;
         public StopCheck Check = StopCheck.Ok;
@@ -59,7 +59,7 @@ public class IpcHandlerRulesTests : DataFolderTest
 
     private readonly Tokens _tokens = new();
     private readonly Policies _policies = new();
-    private readonly Api _api = new();
+    private readonly FakeApi _api = new();
     private int _stopped;
     private DateTimeOffset _now = DateTimeOffset.UnixEpoch;
 
