@@ -34,6 +34,12 @@ public class NetshAndStoresTests : DataFolderTest
 
         await rewriter.RestoreAsync(snapshot, CancellationToken.None);
         Assert.Equal(before, Adapters());
+
+        // A netsh whose show fails has checked nothing: not verified, no empty baseline, no apply.
+        File.WriteAllText(NetshState, "");
+        Assert.False(await rewriter.VerifyAppliedAsync(DnsBaseline.LoopbackIpv4, CancellationToken.None));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => rewriter.CaptureCurrentAsync(CancellationToken.None));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => rewriter.ApplyAsync(DnsBaseline.LoopbackIpv4, null, CancellationToken.None));
     }
 
     [Fact]

@@ -77,6 +77,9 @@ public sealed class NetshDnsRewriter : IDnsRewriter
     public async Task<IReadOnlyList<AdapterDnsState>> CaptureCurrentAsync(CancellationToken ct)
     {
         var v4 = await ShowDnsServersAsync(family: 4, ct).ConfigureAwait(false);
+        // A failed IPv4 show lists no adapters; an empty baseline saved from it would leave nothing
+        // to restore.
+        if (!v4.Succeeded) throw new InvalidOperationException($"netsh show dnsservers failed, exit={v4.ExitCode}");
         var v6 = await ShowDnsServersAsync(family: 6, ct).ConfigureAwait(false);
 
         var v4Adapters = ParseShowOutput(v4);
@@ -127,12 +130,14 @@ public sealed class NetshDnsRewriter : IDnsRewriter
 
     /// <summary>
     /// Checks IPv4 only, and only that the resolver is the first listed server; further servers are
-    /// allowed. When the output has no non-excluded adapter, nothing fails and the result is true.
+    /// allowed. When the output has no non-excluded adapter, nothing fails and the result is true;
+    /// a failed show checks nothing and gives false.
     /// </summary>
     public async Task<bool> VerifyAppliedAsync(string shieldResolverIpv4, CancellationToken ct)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(shieldResolverIpv4);
         var v4 = await ShowDnsServersAsync(family: 4, ct).ConfigureAwait(false);
+        if (!v4.Succeeded) { return false; }
         var current = ParseShowOutput(v4);
         foreach (var (name, (servers, _, _)) in current)
         {
@@ -184,6 +189,8 @@ public sealed class NetshDnsRewriter : IDnsRewriter
     private async Task<IReadOnlyList<string>> ListRealAdapterNamesAsync(CancellationToken ct)
     {
         var raw = await ShowDnsServersAsync(family: 4, ct).ConfigureAwait(false);
+        // Throws rather than apply to no adapter and report success.
+        if (!raw.Succeeded) throw new InvalidOperationException($"netsh show dnsservers failed, exit={raw.ExitCode}");
         var map = ParseShowOutput(raw);
         return map.Keys.Where(n => !IsExcluded(n)).ToArray();
     }

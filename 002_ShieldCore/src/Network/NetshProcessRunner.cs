@@ -84,6 +84,12 @@ public sealed class NetshProcessRunner : IProcessRunner
             // Output captured before the kill is still returned, alongside exit code -1.
             return new ProcessResult(-1, stdout.ToString(), stderr.ToString());
         }
+        catch (OperationCanceledException)
+        {
+            // Caller cancelled: the child is killed too, so no stuck netsh keeps the adapter.
+            TryKill(proc);
+            throw;
+        }
     }
 
     private static void TryKill(Process proc)
