@@ -5,7 +5,6 @@ using System.Runtime.Versioning;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.EventLog;
-using Shield.Core.Models;
 using Shield.Core.Network;
 using Shield.Core.Services;
 
@@ -102,7 +101,6 @@ internal static class Program
             BaseUrl = new Uri(server),
         };
 
-        Policy? liveness = null;
         // This one-hour limit covers only CheckStopAsync. The later GetPolicyAsync call is given
         // no cancellation token.
         using var request = new CancellationTokenSource(TimeSpan.FromHours(1));
@@ -135,8 +133,7 @@ internal static class Program
             return 0;
         }
 
-        liveness = policy;
-        if (!liveness.DeviceLive)
+        if (!policy.DeviceLive)
         {
             log.LogInformation(
                 "Shield.Uninstaller: the server has no endpoint for this device, first-run setup assumed");
