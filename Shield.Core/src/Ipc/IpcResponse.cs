@@ -37,8 +37,8 @@ public sealed record IpcResponse
 
     /// <summary>
     /// Read-only snapshot of the Service-local "recent decisions" ring
-    /// buffer. Populated only when the request asked for events (caller
-    /// sets <see cref="IpcRequest.IncludeEvents"/>) so the tray can poll
+    /// buffer. Populated only when the request asked for events (op
+    /// <c>events</c>) so the tray can poll
     /// cheaply on a tight cadence without forcing every STATUS caller to
     /// drag the buffer across the pipe. Null when not requested or when
     /// the IPC server has no recent-events source wired (test path).

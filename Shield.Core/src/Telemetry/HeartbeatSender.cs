@@ -10,10 +10,6 @@ namespace Shield.Core.Telemetry;
 [SupportedOSPlatform("windows")]
 public sealed class HeartbeatSender : IHeartbeatSender
 {
-    /// <summary>
-    /// Sends one status check-in per call; returns null when the device is not enrolled or the
-    /// server rejects its credentials, and rethrows every other API failure.
-    /// </summary>
     private readonly IApiClient _api;
     private readonly ITokenStore _tokens;
     private readonly ILogger<HeartbeatSender> _log;
@@ -27,6 +23,10 @@ public sealed class HeartbeatSender : IHeartbeatSender
         _appVersion = typeof(HeartbeatSender).Assembly.GetName().Version?.ToString() ?? "0.1.0";
     }
 
+    /// <summary>
+    /// Sends one status check-in per call; returns null when the device is not enrolled or the
+    /// server rejects its credentials, and rethrows every other API failure.
+    /// </summary>
     public async Task<HeartbeatResponse?> SendAsync(CancellationToken ct = default)
     {
         if (!_tokens.IsEnrolled)
